@@ -164,9 +164,9 @@ class UninstallerWindow : Window
         _cancelBtn.IsEnabled  = false;
         _primaryBtn.Content   = "Removing…";
 
-        // The four steps run on a worker thread so the window stays responsive; every step except
-        // RemoveFolder's own handler swallows or logs its errors, so ok is false only if an
-        // exception escapes them.
+        // The four steps run on a worker thread so the window stays responsive. The first three
+        // swallow or log their own errors; a folder that could not be removed reaches the handler
+        // below, so ok is false and no success line follows.
         var ok = await Task.Run(() =>
         {
             try
@@ -257,20 +257,11 @@ class UninstallerWindow : Window
     void RemoveFolder()
     {
         AppendLog($"Removing {InstallPath}…");
-        try
-        {
-            // A missing folder is treated as already removed, so the success line is logged in
-            // that case too.
-            if (Directory.Exists(InstallPath))
-                Directory.Delete(InstallPath, recursive: true);
-            AppendLog("Install folder removed.");
-        }
-        catch (Exception ex)
-        {
-            // Failures such as locked files are logged as warnings and do not stop the overall
-            // result from being reported as success.
-            AppendLog($"Warning: {ex.Message}", isError: true);
-        }
+        // A missing folder is treated as already removed, so the success line is logged in that
+        // case too. A failure such as a locked file is left to OnUninstallClicked's handler.
+        if (Directory.Exists(InstallPath))
+            Directory.Delete(InstallPath, recursive: true);
+        AppendLog("Install folder removed.");
     }
 
     static bool IsAdministrator()

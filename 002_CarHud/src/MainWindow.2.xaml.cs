@@ -154,15 +154,14 @@ namespace CarHud
 
         /// <summary>
         /// Shows the logo when one is given and loads; otherwise, or on any load failure, it falls
-        /// back to the label text. The background argument is not applied; every tile uses the same
-        /// dark fill.
+        /// back to the label text. Each tile is filled with its own background.
         /// </summary>
         private Button CreateVideoAppButton(string label, System.Windows.Media.Brush background, System.Windows.Media.Brush foreground, RoutedEventHandler clickHandler, string? imagePath = null)
         {
             Button btn = new Button
             {
                 Margin = new Thickness(3),
-                Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(18, 27, 38)),
+                Background = background,
                 BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(42, 56, 72)),
                 BorderThickness = new Thickness(1),
                 Cursor = System.Windows.Input.Cursors.Hand,

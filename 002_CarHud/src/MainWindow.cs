@@ -782,12 +782,12 @@ public partial class MainWindow : Window, IDisposable
     }
 
     /// <summary>
-    /// The weather card and panel are always made visible here, whatever WeatherEnabled holds.
+    /// The weather card and panel follow WeatherEnabled, so the Weather toggle hides both.
     /// </summary>
     private void ApplyPanelVisibility()
     {
-        WeatherCardTop.Visibility = Visibility.Visible;
-        WeatherPanel.Visibility = Visibility.Visible;
+        WeatherCardTop.Visibility = _settings.WeatherEnabled ? Visibility.Visible : Visibility.Collapsed;
+        WeatherPanel.Visibility = _settings.WeatherEnabled ? Visibility.Visible : Visibility.Collapsed;
         RebuildVideoAppPanels();
     }
 }

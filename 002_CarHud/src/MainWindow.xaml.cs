@@ -23,9 +23,8 @@ namespace CarHud
             string hostFlag = applyAllHosts ? "true" : "false";
             // The script is a single raw string literal; only the token __HOST_FLAG__ is
             // substituted, with the JavaScript literal true or false. When the flag is false,
-            // shouldBlock always returns false and every wrapped API passes straight through to
-            // the browser's own answer. The isGuardedHost helper is defined but never called, so
-            // the host name plays no part in blocking.
+            // only the guarded hosts (YouTube, Twitch) have the listed codecs blocked; elsewhere
+            // every wrapped API passes straight through to the browser's own answer.
             return """
                 (function () {
                     if (window.__carHudCodecGuardInstalled) {
@@ -47,7 +46,7 @@ namespace CarHud
 
                     const blockedCodecRegex = /(av01|av1|vp09|vp9|hev1|hvc1|hdr)/i;
                     const shouldBlock = function (type) {
-                        const hostAllowed = applyAllHosts;
+                        const hostAllowed = applyAllHosts || isGuardedHost();
                         return hostAllowed && typeof type === 'string' && blockedCodecRegex.test(type);
                     };
 
@@ -558,8 +557,8 @@ namespace CarHud
 
         private async Task RefreshWeatherAsync(bool force = false)
         {
-            this.WeatherCardTop.Visibility = Visibility.Visible;
-            this.WeatherPanel.Visibility = Visibility.Visible;
+            this.WeatherCardTop.Visibility = _settings.WeatherEnabled ? Visibility.Visible : Visibility.Collapsed;
+            this.WeatherPanel.Visibility = _settings.WeatherEnabled ? Visibility.Visible : Visibility.Collapsed;
             // The interval is clamped to 15..300 seconds, so 0 or a negative setting still gives
             // 15 seconds, and 3600 gives 300 seconds.
             TimeSpan refreshEvery = TimeSpan.FromSeconds(Math.Clamp(_settings.WeatherRefreshSeconds, 15, 300));
@@ -607,7 +606,7 @@ namespace CarHud
             // Derive approximate location from the public IP address.
             try
             {
-                using var geoRequest = new HttpRequestMessage(HttpMethod.Get, "http://ip-api.com/json/?fields=lat,lon,city,regionName");
+                using var geoRequest = new HttpRequestMessage(HttpMethod.Get, "http://ip-api.com/json/?fields=lat,lon,city,region");
                 geoRequest.Headers.UserAgent.ParseAdd("CarHud/1.2");
                 using var geoResponse = await WeatherHttpClient.SendAsync(geoRequest);
                 if (geoResponse.IsSuccessStatusCode)
@@ -627,13 +626,12 @@ namespace CarHud
                         cityEl.ValueKind == JsonValueKind.String)
                     {
                         locationName = cityEl.GetString();
-                        if (geoRoot.TryGetProperty("regionName", out JsonElement regionEl) &&
+                        if (geoRoot.TryGetProperty("region", out JsonElement regionEl) &&
                             regionEl.ValueKind == JsonValueKind.String)
                         {
                             string? region = regionEl.GetString();
-                            // The region is appended only when it is at most 2 characters long.
-                            // Longer region names are dropped, so the label is usually just the
-                            // city.
+                            // "region" is the short code, such as "TX", so the label reads
+                            // "Austin, TX"; a code longer than 2 characters is left out.
                             if (!string.IsNullOrWhiteSpace(region) && region!.Length <= 2)
                             {
                                 locationName += $", {region}";
