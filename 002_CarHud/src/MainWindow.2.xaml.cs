@@ -320,6 +320,15 @@ namespace CarHud
         }
 
         /// <summary>
+        /// Lower case, letters and digits only, so "disney+" and "prime_video" meet file names such
+        /// as DisneyPlus.png and PrimeVideo.svg.
+        /// </summary>
+        private static string NormalizeLogoKey(string key)
+        {
+            return new string(key.ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray());
+        }
+
+        /// <summary>
         /// Tries the app's protocol first. If that fails, it opens a Microsoft Store search for the
         /// app. Each outcome is logged or toasted, so the user always sees feedback.
         /// </summary>

@@ -35,6 +35,52 @@ public partial class MainWindow : Window, IDisposable
         @"C:\Program Files (x86)\Common Files\microsoft shared\ink\TabTip.exe"
     };
 
+    // One user data folder for every run; the admin Chrome import copies into its EBWebView profile
+    private static readonly string BrowserUserDataFolder =
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CarHud", "WebView2");
+
+    private readonly AppSettings _settings;
+    private readonly bool _safeMode;
+    private readonly bool _integratedOnlyGraphicsSystem;
+
+    // Mode flags
+    private bool _youtubeMode;
+    private bool _browserFull;
+    private bool _screenSaverActive;
+    private bool _loadingSettings;
+    private bool _disposed;
+
+    // The web app last opened, for the offline retry
+    private string _activeWebAppName = "";
+    private string _activeWebAppUrl = "";
+
+    // Watchdog state
+    private int _watchdogFailureCount;
+    private bool _watchdogProbeInFlight;
+    private int _mainThreadWatchdogFailures;
+
+    // Timestamps; input activity starts now so the screen saver waits its full idle time
+    private DateTime _lastInputActivityUtc = DateTime.UtcNow;
+    private DateTime _lastUiHeartbeatUtc = DateTime.UtcNow;
+    private DateTime _lastNetworkRetryAttempt = DateTime.MinValue;
+    private DateTime _lastVolumeButtonPress = DateTime.MinValue;
+    private DateTime _lastNetworkCheckUtc = DateTime.MinValue;
+    private DateTime _lastWeatherCheckUtc = DateTime.MinValue;
+    private bool _lastNetworkCheckResult;
+
+    private readonly Queue<string> _toastQueue = new();
+    private bool _toastQueueProcessing;
+
+    private readonly DispatcherTimer _clockTimer = new() { Interval = TimeSpan.FromSeconds(1) };
+    private readonly DispatcherTimer _statusTimer = new();
+    private readonly DispatcherTimer _screenSaverTimer = new() { Interval = TimeSpan.FromSeconds(5) };
+    private readonly DispatcherTimer _nightModeTimer = new() { Interval = TimeSpan.FromMinutes(1) };
+    private readonly DispatcherTimer _watchdogTimer = new();
+    private readonly DispatcherTimer _toastTimer = new();
+    private readonly DispatcherTimer _volumeOSDTimer = new() { Interval = TimeSpan.FromSeconds(1.5) };
+    // Runs off the UI thread, so it can see the UI thread stall
+    private readonly System.Threading.Timer _mainThreadWatchdogTimer;
+
     // Inner class for weather data snapshots
     private sealed class WeatherSnapshot
     {

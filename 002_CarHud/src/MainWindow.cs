@@ -387,6 +387,9 @@ public partial class MainWindow : Window, IDisposable
 
     private const int KEYEVENTF_KEYUP = 0x0002;
 
+    [DllImport("user32.dll")]
+    private static extern void keybd_event(byte bVk, byte bScan, uint dwFlags, nuint dwExtraInfo);
+
     /// <summary>
     /// Simulates one press and release of a virtual key, so the system changes volume as if a
     /// hardware key had been used.

@@ -18,6 +18,165 @@ namespace CarHud
 {
     public partial class MainWindow : Window, IDisposable
     {
+        /// <summary>
+        /// Posts the page events that CoreWebView2_WebMessageReceived reads.
+        /// </summary>
+        private const string BrowserMessageScript = """
+            (function () {
+                const post = function (m) { window.chrome.webview.postMessage(m); };
+                document.addEventListener('fullscreenchange', function () { post(document.fullscreenElement ? 'fullscreen-on' : 'fullscreen-off'); });
+                document.addEventListener('focusin', function (e) {
+                    const t = e.target;
+                    if (t.isContentEditable || t.tagName === 'TEXTAREA' || (t.tagName === 'INPUT' && /^(text|search|email|password|url|tel|number)$/.test(t.type))) {
+                        post('keyboard-show');
+                    }
+                });
+                ['pointerdown', 'touchstart', 'keydown'].forEach(function (n) { document.addEventListener(n, function () { post('user-activity'); }, true); });
+                // "playing" does not bubble, so it is caught on its way down.
+                document.addEventListener('playing', function () { post('video-playing'); }, true);
+            })();
+            """;
+
+        public MainWindow(bool safeMode)
+        {
+            InitializeComponent();
+            _safeMode = safeMode;
+            _settings = AppSettings.Load();
+            _integratedOnlyGraphicsSystem = DetectIntegratedOnlyGraphics();
+            AppLog.Info($"Integrated-only graphics: {_integratedOnlyGraphicsSystem}");
+
+            _clockTimer.Tick += (_, _) => RefreshClock();
+            _statusTimer.Tick += async (_, _) =>
+            {
+                await RefreshStatusAsync();
+                await RefreshWeatherAsync();
+            };
+            _screenSaverTimer.Tick += (_, _) => EvaluateScreenSaver();
+            _nightModeTimer.Tick += (_, _) => ApplyNightModeForCurrentTime();
+            _watchdogTimer.Tick += async (_, _) => await RunBrowserWatchdogAsync("timer");
+            _toastTimer.Tick += (_, _) => OnToastTimerComplete();
+            _volumeOSDTimer.Tick += (_, _) =>
+            {
+                _volumeOSDTimer.Stop();
+                this.VolumeOSD.Visibility = Visibility.Collapsed;
+            };
+            ApplyTimerIntervals();
+            // The toast and volume timers start when there is something to show.
+            foreach (System.Windows.Threading.DispatcherTimer timer in new[] { _clockTimer, _statusTimer, _screenSaverTimer, _nightModeTimer, _watchdogTimer })
+            {
+                timer.Start();
+            }
+            _mainThreadWatchdogTimer = new System.Threading.Timer(CheckMainThreadHealth, null, TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(10));
+
+            Loaded += MainWindow_Loaded;
+            Closed += (_, _) => Dispose();
+        }
+
+        /// <summary>
+        /// Takes the intervals from the settings; run again when the advanced settings change them.
+        /// </summary>
+        private void ApplyTimerIntervals()
+        {
+            _statusTimer.Interval = TimeSpan.FromSeconds(_settings.StatusRefreshSeconds);
+            _watchdogTimer.Interval = TimeSpan.FromSeconds(_settings.WatchdogIntervalSeconds);
+            _toastTimer.Interval = TimeSpan.FromMilliseconds(_settings.ToastDurationMs);
+        }
+
+        private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        {
+            LoadPanelVisibilitySettings();
+            RefreshClock();
+            ApplyNightModeForCurrentTime();
+            EnsureTouchKeyboardAutoInvoke();
+            // Not awaited, so a slow network does not hold back the browser.
+            _ = RefreshStatusAsync();
+            _ = RefreshWeatherAsync(force: true);
+            if (_safeMode)
+            {
+                return;
+            }
+
+            await InitializeBrowserAsync();
+            ShowStartupDiagnostics();
+            if (_settings.ResumeLastWebApp && !string.IsNullOrWhiteSpace(_settings.LastWebAppUrl))
+            {
+                await OpenWebAppAsync(_settings.LastWebAppName, _settings.LastWebAppUrl);
+            }
+            if (_settings.AutoCheckUpdatesOnLaunch)
+            {
+                await CheckOnlineUpdateAsync(true);
+            }
+        }
+
+        /// <summary>
+        /// True when no video adapter names a discrete GPU; false when WMI cannot be read.
+        /// </summary>
+        private static bool DetectIntegratedOnlyGraphics()
+        {
+            string[] discreteNames = { "NVIDIA", "GeForce", "Radeon RX", "Arc" };
+            try
+            {
+                using var searcher = new ManagementObjectSearcher("SELECT Name FROM Win32_VideoController");
+                foreach (ManagementBaseObject adapter in searcher.Get())
+                {
+                    string name = adapter["Name"]?.ToString() ?? "";
+                    if (discreteNames.Any(discrete => name.Contains(discrete, StringComparison.OrdinalIgnoreCase)))
+                    {
+                        return false;
+                    }
+                }
+                return true;
+            }
+            catch (Exception ex)
+            {
+                AppLog.Warn("Video adapter query failed: " + ex.Message);
+                return false;
+            }
+        }
+
+        private async Task<bool> InitializeBrowserAsync()
+        {
+            try
+            {
+                // A retry from the recovery panel finds the core already made: reload it instead.
+                if (this.Browser.CoreWebView2 != null)
+                {
+                    this.Browser.CoreWebView2.Reload();
+                    return true;
+                }
+
+                CoreWebView2Environment environment = await CoreWebView2Environment.CreateAsync(null, BrowserUserDataFolder);
+                await this.Browser.EnsureCoreWebView2Async(environment);
+                CoreWebView2 core = this.Browser.CoreWebView2!;
+                await core.AddScriptToExecuteOnDocumentCreatedAsync(GetCodecGuardScript(_integratedOnlyGraphicsSystem));
+                await core.AddScriptToExecuteOnDocumentCreatedAsync(BrowserMessageScript);
+                core.WebMessageReceived += CoreWebView2_WebMessageReceived;
+                AppLog.Info("Browser ready: WebView2 " + environment.BrowserVersionString);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                AppLog.Error("Browser initialization failed.", ex);
+                return false;
+            }
+        }
+
+        public void Dispose()
+        {
+            if (_disposed)
+            {
+                return;
+            }
+
+            _disposed = true;
+            foreach (System.Windows.Threading.DispatcherTimer timer in new[] { _clockTimer, _statusTimer, _screenSaverTimer, _nightModeTimer, _watchdogTimer, _toastTimer, _volumeOSDTimer })
+            {
+                timer.Stop();
+            }
+            _mainThreadWatchdogTimer.Dispose();
+            this.Browser.Dispose();
+        }
+
         private static string GetCodecGuardScript(bool applyAllHosts)
         {
             string hostFlag = applyAllHosts ? "true" : "false";
@@ -320,6 +479,8 @@ namespace CarHud
 
         private void HideRecoveryPanel()
         {
+            // ShowRecoveryPanel collapsed the browser; it shows again once the panel goes.
+            this.Browser.Visibility = Visibility.Visible;
             this.RecoveryPanel.Visibility = Visibility.Collapsed;
         }
 
