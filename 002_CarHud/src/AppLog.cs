@@ -12,6 +12,8 @@ internal static class AppLog
 {
     private static readonly object Sync = new();
     private static readonly string LogDirectory = GetLogDirectory();
+
+    internal static string ActiveLogDirectory => LogDirectory;
     private static readonly TimeSpan MaxLogAge = TimeSpan.FromDays(14);
     private const int MaxLogFiles = 10;
     /// <summary>

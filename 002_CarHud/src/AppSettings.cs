@@ -100,6 +100,12 @@ internal class AppSettings
     [JsonPropertyName("lastWebAppUrl")]
     public string LastWebAppUrl { get; set; } = "";
 
+    /// <summary>
+    /// Base address of the release feed; empty leaves online updates off.
+    /// </summary>
+    [JsonPropertyName("updateFeedUrl")]
+    public string UpdateFeedUrl { get; set; } = "";
+
     [JsonPropertyName("updateChannel")]
     public string UpdateChannel { get; set; } = "latest";
 

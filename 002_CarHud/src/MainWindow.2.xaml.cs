@@ -11,6 +11,7 @@ using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
@@ -22,6 +23,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shell;
 using System.Windows.Threading;
+using CarHud.Signing;
 using WpfMessageBox = System.Windows.MessageBox;
 
 namespace CarHud
@@ -506,12 +508,29 @@ namespace CarHud
         PowerAction ShowPowerDialog()
         {
             PowerAction action = PowerAction.Cancel;
-            Window dialog = new Window
+            Window dialog = CreateDialogWindow("Power", 560, 220);
+
+            UniformGrid buttonGrid = new UniformGrid { Rows = 1, Columns = 3, Margin = new Thickness(0, 8, 0, 0) };
+            buttonGrid.Children.Add(CreateDialogButton("Shutdown", (Brush)new BrushConverter().ConvertFrom("#a33a12")!, () => { action = PowerAction.Shutdown; dialog.Close(); }));
+            buttonGrid.Children.Add(CreateDialogButton("Exit", (Brush)new BrushConverter().ConvertFrom("#202a35")!, () => { action = PowerAction.Exit; dialog.Close(); }));
+            buttonGrid.Children.Add(CreateDialogButton("Cancel", (Brush)new BrushConverter().ConvertFrom("#1b2530")!, () => { action = PowerAction.Cancel; dialog.Close(); }));
+
+            dialog.Content = CreateDialogLayout("Choose power action", buttonGrid);
+            dialog.ShowDialog();
+            return action;
+        }
+
+        /// <summary>
+        /// The modal tool window that every dialog of the app is built in.
+        /// </summary>
+        Window CreateDialogWindow(string title, double width, double height)
+        {
+            return new Window
             {
                 Owner = this,
-                Title = "Power",
-                Width = 560,
-                Height = 220,
+                Title = title,
+                Width = width,
+                Height = height,
                 ResizeMode = ResizeMode.NoResize,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 WindowStyle = WindowStyle.ToolWindow,
@@ -519,7 +538,13 @@ namespace CarHud
                 Topmost = true,
                 ShowInTaskbar = false
             };
+        }
 
+        /// <summary>
+        /// A centred heading over the dialog's body, which takes the remaining height.
+        /// </summary>
+        static Grid CreateDialogLayout(string heading, UIElement body)
+        {
             Grid layout = new Grid { Margin = new Thickness(18) };
             TextBlock.SetTextAlignment(layout, TextAlignment.Center);
             layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -527,7 +552,7 @@ namespace CarHud
 
             TextBlock title = new TextBlock
             {
-                Text = "Choose power action",
+                Text = heading,
                 Foreground = Brushes.White,
                 FontSize = 24,
                 FontWeight = FontWeights.SemiBold,
@@ -536,36 +561,28 @@ namespace CarHud
             };
             Grid.SetRow(title, 0);
             layout.Children.Add(title);
+            Grid.SetRow(body, 1);
+            layout.Children.Add(body);
+            return layout;
+        }
 
-            UniformGrid buttonGrid = new UniformGrid { Rows = 1, Columns = 3, Margin = new Thickness(0, 8, 0, 0) };
-            buttonGrid.Children.Add(CreateButton("Shutdown", (Brush)new BrushConverter().ConvertFrom("#a33a12")!, () => { action = PowerAction.Shutdown; dialog.Close(); }));
-            buttonGrid.Children.Add(CreateButton("Exit", (Brush)new BrushConverter().ConvertFrom("#202a35")!, () => { action = PowerAction.Exit; dialog.Close(); }));
-            buttonGrid.Children.Add(CreateButton("Cancel", (Brush)new BrushConverter().ConvertFrom("#1b2530")!, () => { action = PowerAction.Cancel; dialog.Close(); }));
-            Grid.SetRow(buttonGrid, 1);
-            layout.Children.Add(buttonGrid);
-
-            dialog.Content = layout;
-            dialog.ShowDialog();
-            return action;
-
-            Button CreateButton(string label, Brush background, Action onClick)
+        static Button CreateDialogButton(string label, Brush background, Action onClick)
+        {
+            Button button = new Button
             {
-                Button button = new Button
-                {
-                    Content = label,
-                    Margin = new Thickness(6),
-                    Padding = new Thickness(18, 14, 18, 14),
-                    Background = background,
-                    Foreground = Brushes.White,
-                    FontSize = 20,
-                    FontWeight = FontWeights.SemiBold,
-                    BorderThickness = new Thickness(0),
-                    HorizontalContentAlignment = System.Windows.HorizontalAlignment.Center,
-                    VerticalContentAlignment = System.Windows.VerticalAlignment.Center
-                };
-                button.Click += (_, __) => onClick();
-                return button;
-            }
+                Content = label,
+                Margin = new Thickness(6),
+                Padding = new Thickness(18, 14, 18, 14),
+                Background = background,
+                Foreground = Brushes.White,
+                FontSize = 20,
+                FontWeight = FontWeights.SemiBold,
+                BorderThickness = new Thickness(0),
+                HorizontalContentAlignment = System.Windows.HorizontalAlignment.Center,
+                VerticalContentAlignment = System.Windows.VerticalAlignment.Center
+            };
+            button.Click += (_, __) => onClick();
+            return button;
         }
 
         void NetflixButton_Click(object sender, RoutedEventArgs e) =>
@@ -624,6 +641,574 @@ namespace CarHud
                 InstallPublisherCertificateFromInstallFolder();
             else if (action == AdminAction.AdvancedControls)
                 ShowAdvancedAdminControlsDialog();
+        }
+
+        /// <summary>
+        /// As ShowPowerDialog: Cancel unless one of the action buttons closed it.
+        /// </summary>
+        AdminAction ShowAdminDialog()
+        {
+            AdminAction action = AdminAction.Cancel;
+            Window dialog = CreateDialogWindow("Admin", 760, 520);
+            (string Label, AdminAction Action)[] choices =
+            {
+                ("Restart Explorer", AdminAction.RestartExplorer),
+                ("USB Update", AdminAction.CheckUsbUpdate),
+                ("Online Update", AdminAction.CheckOnlineUpdate),
+                ("Diagnostics", AdminAction.Diagnostics),
+                ("Clear Cache", AdminAction.ClearCache),
+                ("Import Chrome", AdminAction.ImportChromeData),
+                ("Export Logs", AdminAction.ExportLogs),
+                ("Brightness", AdminAction.Brightness),
+                ("Bookmarks", AdminAction.Bookmarks),
+                ("Install Certificate", AdminAction.InstallCertificate),
+                ("Advanced", AdminAction.AdvancedControls),
+                ("Cancel", AdminAction.Cancel)
+            };
+
+            UniformGrid buttonGrid = new UniformGrid { Columns = 3, Margin = new Thickness(0, 8, 0, 0) };
+            foreach (var choice in choices)
+            {
+                string color = choice.Action == AdminAction.Cancel ? "#1b2530" : "#202a35";
+                buttonGrid.Children.Add(CreateDialogButton(choice.Label, (Brush)new BrushConverter().ConvertFrom(color)!, () => { action = choice.Action; dialog.Close(); }));
+            }
+
+            dialog.Content = CreateDialogLayout("Choose admin action", buttonGrid);
+            dialog.ShowDialog();
+            return action;
+        }
+
+        /// <summary>
+        /// The one question before an action that changes the machine or the browser's data; with
+        /// RequireAdminConfirmations off it always goes ahead.
+        /// </summary>
+        bool ConfirmAdminAction(string question)
+        {
+            return !_settings.RequireAdminConfirmations
+                || WpfMessageBox.Show(question, "Confirm", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) == MessageBoxResult.Yes;
+        }
+
+        void RestartExplorer()
+        {
+            if (!ConfirmAdminAction("Restart Windows Explorer?\n\nThe taskbar and desktop disappear for a moment."))
+                return;
+
+            try
+            {
+                foreach (Process explorer in Process.GetProcessesByName("explorer"))
+                {
+                    using (explorer)
+                    {
+                        explorer.Kill();
+                        explorer.WaitForExit(5000);
+                    }
+                }
+                StartDetachedProcess(new ProcessStartInfo("explorer.exe") { UseShellExecute = true });
+                ShowToast("Explorer restarted");
+            }
+            catch (Exception ex)
+            {
+                AppLog.Error("Explorer restart failed.", ex);
+                ShowToast("Could not restart Explorer");
+            }
+        }
+
+        static IEnumerable<DriveInfo> ReadyRemovableDrives() =>
+            DriveInfo.GetDrives().Where(drive => drive.DriveType == DriveType.Removable && drive.IsReady);
+
+        async void CheckUsbUpdatePackage()
+        {
+            try
+            {
+                foreach (DriveInfo drive in ReadyRemovableDrives())
+                {
+                    string? installer = Directory.GetFiles(drive.RootDirectory.FullName, "CarHudSetup*.exe").FirstOrDefault();
+                    if (installer == null)
+                        continue;
+
+                    LatestReleaseInfo release = new LatestReleaseInfo
+                    {
+                        Version = FileVersionInfo.GetVersionInfo(installer).ProductVersion ?? "",
+                        Source = drive.Name
+                    };
+                    await InstallVerifiedUpdateAsync(installer, release);
+                    return;
+                }
+                ShowToast("No update package found on USB");
+            }
+            catch (Exception ex)
+            {
+                AppLog.Error("USB update check failed.", ex);
+                ShowToast("Could not read the USB drive");
+            }
+        }
+
+        /// <summary>
+        /// Versions are compared on all four parts, so "1.3" and "1.3.0.0" are the same release.
+        /// Throws when the text is not a version.
+        /// </summary>
+        static Version ParseReleaseVersion(string text)
+        {
+            Version version = Version.Parse(text.Trim());
+            return new Version(version.Major, version.Minor, Math.Max(version.Build, 0), Math.Max(version.Revision, 0));
+        }
+
+        static Version RunningVersion => ParseReleaseVersion(typeof(MainWindow).Assembly.GetName().Version?.ToString() ?? "0.0");
+
+        /// <summary>
+        /// The feed at updateFeedUrl holds {UpdateChannel}.json, such as {"version": "1.3.0"}, and
+        /// CarHudSetup-{version}.exe. A pinned version is installed whenever it is not the running
+        /// one, even when it is older.
+        /// </summary>
+        async Task CheckOnlineUpdateAsync(bool silent)
+        {
+            string feedUrl = _settings.UpdateFeedUrl.Trim().TrimEnd('/');
+            if (feedUrl.Length == 0)
+            {
+                if (!silent) ShowToast("Online updates are not configured");
+                return;
+            }
+
+            try
+            {
+                LatestReleaseInfo release;
+                bool upToDate;
+                if (!string.IsNullOrWhiteSpace(_settings.PinnedUpdateVersion))
+                {
+                    release = new LatestReleaseInfo { Version = _settings.PinnedUpdateVersion.Trim(), Source = "pinned" };
+                    upToDate = ParseReleaseVersion(release.Version) == RunningVersion;
+                }
+                else
+                {
+                    string channelUrl = $"{feedUrl}/{_settings.UpdateChannel}.json";
+                    using JsonDocument feed = JsonDocument.Parse(await UpdateHttpClient.GetStringAsync(channelUrl));
+                    release = new LatestReleaseInfo { Version = feed.RootElement.GetProperty("version").GetString() ?? "", Source = channelUrl };
+                    upToDate = ParseReleaseVersion(release.Version) <= RunningVersion;
+                }
+
+                if (upToDate)
+                {
+                    if (!silent) ShowToast($"CarHUD {RunningVersion} is up to date");
+                    return;
+                }
+
+                string installerPath = Path.Combine(Path.GetTempPath(), $"CarHudSetup-{release.Version}.exe");
+                using (HttpResponseMessage response = await UpdateHttpClient.GetAsync($"{feedUrl}/CarHudSetup-{release.Version}.exe", HttpCompletionOption.ResponseHeadersRead))
+                {
+                    response.EnsureSuccessStatusCode();
+                    await using FileStream file = File.Create(installerPath);
+                    await response.Content.CopyToAsync(file);
+                }
+                await InstallVerifiedUpdateAsync(installerPath, release);
+            }
+            catch (Exception ex)
+            {
+                AppLog.Error("Online update check failed.", ex);
+                if (!silent) ShowToast("Update check failed");
+            }
+        }
+
+        /// <summary>
+        /// An installer runs only with a trusted publisher signature, and only after the user agrees.
+        /// </summary>
+        async Task InstallVerifiedUpdateAsync(string installerPath, LatestReleaseInfo release)
+        {
+            if (!PublisherSignature.IsTrusted(installerPath, out string detail))
+            {
+                AppLog.Warn($"Update refused, installer not trusted: {installerPath}: {detail}");
+                WpfMessageBox.Show($"The update package is not trusted and was not run.\n\n{detail}", "Update", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+
+            if (WpfMessageBox.Show($"Install CarHUD {release.Version} from {release.Source}?", "Update", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+                return;
+
+            try
+            {
+                AppLog.Info($"Running installer {installerPath} ({release.Version} from {release.Source})");
+                int exitCode = await Task.Run(() =>
+                {
+                    using Process installer = Process.Start(new ProcessStartInfo(installerPath) { UseShellExecute = true })
+                        ?? throw new InvalidOperationException("The installer did not start.");
+                    installer.WaitForExit();
+                    return installer.ExitCode;
+                });
+
+                if (exitCode != 0)
+                {
+                    AppLog.Warn($"Installer exited with code {exitCode}");
+                    ShowToast($"Update failed (exit code {exitCode})");
+                }
+                else if (string.Equals(_settings.PostUpdateBehavior, "relaunch", StringComparison.OrdinalIgnoreCase))
+                {
+                    StartDetachedProcess(new ProcessStartInfo(AppPaths.InstalledExePath) { UseShellExecute = true });
+                    Application.Current.Shutdown();
+                }
+                else
+                {
+                    ShowToast($"CarHUD {release.Version} installed");
+                }
+            }
+            catch (Exception ex)
+            {
+                AppLog.Error("Update install failed.", ex);
+                ShowToast("Could not run the installer");
+            }
+        }
+
+        void ShowDiagnostics()
+        {
+            string webViewVersion;
+            try
+            {
+                webViewVersion = CoreWebView2Environment.GetAvailableBrowserVersionString() ?? "unavailable";
+            }
+            catch
+            {
+                webViewVersion = "unavailable";
+            }
+
+            string lastNetworkCheck = _lastNetworkCheckUtc == DateTime.MinValue ? "not run yet"
+                : (_lastNetworkCheckResult ? "online" : "offline") + $" at {_lastNetworkCheckUtc.ToLocalTime():HH:mm:ss}";
+            string[] lines =
+            {
+                $"CarHUD {RunningVersion}",
+                $"OS: {RuntimeInformation.OSDescription}",
+                $".NET: {RuntimeInformation.FrameworkDescription}",
+                $"Installed: {(AppPaths.IsInstalled ? "yes" : "no")} ({AppPaths.InstallDirectory})",
+                $"Settings: {AppSettings.ActiveSettingsPath}",
+                $"Logs: {AppLog.ActiveLogDirectory}",
+                $"Safe mode: {(_safeMode ? "on" : "off")}",
+                $"WebView2 runtime: {webViewVersion}",
+                $"Integrated-only graphics: {(_integratedOnlyGraphicsSystem ? "yes" : "no")}",
+                $"Browser watchdog failures: {_watchdogFailureCount}",
+                $"Main thread watchdog failures: {_mainThreadWatchdogFailures}",
+                $"Last UI heartbeat: {(DateTime.UtcNow - _lastUiHeartbeatUtc).TotalSeconds:F0}s ago",
+                $"Last network check: {lastNetworkCheck}"
+            };
+            WpfMessageBox.Show(string.Join("\n", lines), "Diagnostics", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+
+        async void ClearBrowserCache()
+        {
+            if (Browser.CoreWebView2 == null)
+            {
+                ShowToast("Browser not ready");
+                return;
+            }
+            if (!ConfirmAdminAction("Clear the browser cache?\n\nCookies and saved logins stay."))
+                return;
+
+            try
+            {
+                await Browser.CoreWebView2.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.DiskCache | CoreWebView2BrowsingDataKinds.CacheStorage);
+                ShowToast("Browser cache cleared");
+            }
+            catch (Exception ex)
+            {
+                AppLog.Error("Browser cache clear failed.", ex);
+                ShowToast("Could not clear browser cache");
+            }
+        }
+
+        /// <summary>
+        /// Chrome's files are copied aside first, so a file that Chrome holds open stops the import
+        /// before the browser is closed. The app restarts to open the imported profile.
+        /// </summary>
+        async void ImportChromeProfileData()
+        {
+            string chromeUserData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Google", "Chrome", "User Data");
+            if (!Directory.Exists(Path.Combine(chromeUserData, "Default")))
+            {
+                ShowToast("Chrome profile not found");
+                return;
+            }
+            if (!ConfirmAdminAction("Import Chrome's bookmarks, cookies and saved logins?\n\nCarHUD restarts afterwards."))
+                return;
+
+            string[] files = { "Local State", @"Default\Bookmarks", @"Default\Network\Cookies", @"Default\Login Data", @"Default\Web Data" };
+            string staging = Path.Combine(Path.GetTempPath(), "CarHud-ChromeImport");
+            try
+            {
+                if (Directory.Exists(staging))
+                    Directory.Delete(staging, recursive: true);
+                foreach (string file in files.Where(file => File.Exists(Path.Combine(chromeUserData, file))))
+                {
+                    string staged = Path.Combine(staging, file);
+                    Directory.CreateDirectory(Path.GetDirectoryName(staged)!);
+                    File.Copy(Path.Combine(chromeUserData, file), staged);
+                }
+            }
+            catch (IOException ex)
+            {
+                AppLog.Error("Chrome import failed: a Chrome file is in use.", ex);
+                WpfMessageBox.Show("Chrome is still using its files. Close Chrome and try again.\n\n" + ex.Message, "Import Chrome Data", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            try
+            {
+                // The browser's processes hold its profile open until they have exited.
+                CoreWebView2Environment? environment = Browser.CoreWebView2?.Environment;
+                TaskCompletionSource browserExited = new TaskCompletionSource();
+                if (environment != null)
+                    environment.BrowserProcessExited += (_, __) => browserExited.TrySetResult();
+                else
+                    browserExited.TrySetResult();
+                Browser.Dispose();
+                await Task.WhenAny(browserExited.Task, Task.Delay(5000));
+
+                string profile = Path.Combine(BrowserUserDataFolder, "EBWebView");
+                foreach (string staged in Directory.GetFiles(staging, "*", SearchOption.AllDirectories))
+                {
+                    string target = Path.Combine(profile, Path.GetRelativePath(staging, staged));
+                    Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                    File.Copy(staged, target, overwrite: true);
+                }
+                AppLog.Info("Chrome profile data imported.");
+            }
+            catch (Exception ex)
+            {
+                AppLog.Error("Chrome import failed.", ex);
+                WpfMessageBox.Show("Chrome data could not be imported.\n\n" + ex.Message, "Import Chrome Data", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+            // The browser is closed either way, so the restart brings it back.
+            RestartInNormalMode();
+        }
+
+        void ExportLogsToUsb()
+        {
+            DriveInfo? drive = ReadyRemovableDrives().FirstOrDefault();
+            if (drive == null)
+            {
+                ShowToast("No USB drive found");
+                return;
+            }
+
+            try
+            {
+                string target = Path.Combine(drive.RootDirectory.FullName, $"CarHUD-Logs-{DateTime.Now:yyyyMMdd-HHmmss}");
+                Directory.CreateDirectory(target);
+                foreach (string log in Directory.GetFiles(AppLog.ActiveLogDirectory, "*.log"))
+                    File.Copy(log, Path.Combine(target, Path.GetFileName(log)));
+                ShowToast($"Logs exported to {target}");
+            }
+            catch (Exception ex)
+            {
+                AppLog.Error("Log export failed.", ex);
+                ShowToast("Could not export logs");
+            }
+        }
+
+        void ShowBrightnessControl()
+        {
+            int current;
+            try
+            {
+                using ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"root\WMI", "SELECT CurrentBrightness FROM WmiMonitorBrightness");
+                ManagementBaseObject? monitor = searcher.Get().Cast<ManagementBaseObject>().FirstOrDefault();
+                if (monitor == null)
+                {
+                    ShowToast("Brightness control is not supported on this display");
+                    return;
+                }
+                current = Convert.ToInt32(monitor["CurrentBrightness"]);
+            }
+            catch (Exception ex)
+            {
+                // External monitors have no WMI brightness class, so the query itself fails.
+                AppLog.Warn("Brightness query failed: " + ex.Message);
+                ShowToast("Brightness control is not supported on this display");
+                return;
+            }
+
+            Window dialog = CreateDialogWindow("Brightness", 560, 240);
+            TextBlock valueText = new TextBlock { Text = $"{current}%", Foreground = Brushes.White, FontSize = 20, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
+            Slider slider = new Slider { Minimum = 0, Maximum = 100, Value = current, TickFrequency = 1, IsSnapToTickEnabled = true, Margin = new Thickness(0, 10, 0, 0) };
+            slider.ValueChanged += (_, args) =>
+            {
+                int brightness = (int)args.NewValue;
+                valueText.Text = $"{brightness}%";
+                SetBrightness(brightness);
+            };
+
+            StackPanel body = new StackPanel();
+            body.Children.Add(valueText);
+            body.Children.Add(slider);
+            dialog.Content = CreateDialogLayout("Screen brightness", body);
+            dialog.ShowDialog();
+        }
+
+        static void SetBrightness(int brightness)
+        {
+            try
+            {
+                using ManagementClass methods = new ManagementClass(@"root\WMI", "WmiMonitorBrightnessMethods", null);
+                foreach (ManagementObject monitor in methods.GetInstances())
+                {
+                    using (monitor)
+                    {
+                        // Arguments: timeout in seconds, then the brightness in percent.
+                        monitor.InvokeMethod("WmiSetBrightness", new object[] { (uint)1, (byte)brightness });
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                AppLog.Warn("Brightness change failed: " + ex.Message);
+            }
+        }
+
+        void ShowYouTubeBookmarksDialog()
+        {
+            Window dialog = CreateDialogWindow("YouTube Bookmarks", 760, 520);
+            ListBox list = new ListBox
+            {
+                ItemsSource = _settings.YouTubeBookmarks,
+                Background = (Brush)new BrushConverter().ConvertFrom("#121b26")!,
+                Foreground = Brushes.White,
+                FontSize = 18,
+                Margin = new Thickness(6)
+            };
+
+            UniformGrid buttonGrid = new UniformGrid { Rows = 1, Columns = 4 };
+            Brush buttonBrush = (Brush)new BrushConverter().ConvertFrom("#202a35")!;
+            buttonGrid.Children.Add(CreateDialogButton("Open", buttonBrush, async () =>
+            {
+                if (list.SelectedItem is not string url)
+                    return;
+                dialog.Close();
+                await OpenWebAppAsync("YouTube", url);
+            }));
+            buttonGrid.Children.Add(CreateDialogButton("Add Current", buttonBrush, () =>
+            {
+                if (!_youtubeMode || Browser.CoreWebView2 == null)
+                {
+                    ShowToast("Open an app first");
+                    return;
+                }
+                _settings.YouTubeBookmarks.Add(Browser.CoreWebView2.Source);
+                _settings.Save();
+                list.Items.Refresh();
+            }));
+            buttonGrid.Children.Add(CreateDialogButton("Remove", buttonBrush, () =>
+            {
+                if (list.SelectedItem is not string url)
+                    return;
+                _settings.YouTubeBookmarks.Remove(url);
+                _settings.Save();
+                list.Items.Refresh();
+            }));
+            buttonGrid.Children.Add(CreateDialogButton("Close", (Brush)new BrushConverter().ConvertFrom("#1b2530")!, dialog.Close));
+
+            DockPanel body = new DockPanel();
+            DockPanel.SetDock(buttonGrid, Dock.Bottom);
+            body.Children.Add(buttonGrid);
+            body.Children.Add(list);
+            dialog.Content = CreateDialogLayout("YouTube bookmarks", body);
+            dialog.ShowDialog();
+        }
+
+        void InstallPublisherCertificateFromInstallFolder()
+        {
+            string? certificatePath = Directory.Exists(AppPaths.InstallDirectory)
+                ? Directory.GetFiles(AppPaths.InstallDirectory, "*.cer").FirstOrDefault()
+                : null;
+            if (certificatePath == null)
+            {
+                ShowToast("No certificate found in the install folder");
+                return;
+            }
+
+            try
+            {
+                using X509Certificate2 certificate = new X509Certificate2(certificatePath);
+                // Only the publisher's own certificate is trusted, matched as a whole component.
+                if (!PublisherSignature.HasExactComponent(certificate.Subject, PublisherSignature.TrustedOrganization))
+                {
+                    AppLog.Warn($"Certificate refused, unexpected subject: {certificate.Subject}");
+                    ShowToast("Certificate is not from the trusted publisher");
+                    return;
+                }
+                if (!ConfirmAdminAction($"Add {Path.GetFileName(certificatePath)} to this PC's trusted publishers?\n\n{certificate.Subject}"))
+                    return;
+
+                using X509Store store = new X509Store(StoreName.TrustedPublisher, StoreLocation.LocalMachine);
+                store.Open(OpenFlags.ReadWrite);
+                store.Add(certificate);
+                AppLog.Info($"Publisher certificate installed: {certificate.Subject}");
+                ShowToast("Publisher certificate installed");
+            }
+            catch (Exception ex)
+            {
+                AppLog.Error("Certificate install failed.", ex);
+                ShowToast("Could not install certificate");
+            }
+        }
+
+        /// <summary>
+        /// Edits the settings that ParseAndApplySettings knows as Key=value lines. Valid lines stay
+        /// applied when others fail, so the settings are saved and applied either way.
+        /// </summary>
+        void ShowAdvancedAdminControlsDialog()
+        {
+            Window dialog = CreateDialogWindow("Advanced Settings", 640, 640);
+            string[] lines =
+            {
+                $"StartupDelaySeconds={_settings.StartupDelaySeconds}",
+                $"WatchdogIntervalSeconds={_settings.WatchdogIntervalSeconds}",
+                $"WatchdogMaxFailures={_settings.WatchdogMaxFailures}",
+                $"NetworkRetryMinSeconds={_settings.NetworkRetryMinSeconds}",
+                $"ToastDurationMs={_settings.ToastDurationMs}",
+                $"StatusRefreshSeconds={_settings.StatusRefreshSeconds}",
+                $"NightModeEnabled={(_settings.NightModeEnabled ? 1 : 0)}",
+                $"NightModeStartHour={_settings.NightModeStartHour}",
+                $"NightModeEndHour={_settings.NightModeEndHour}",
+                $"NightModeBrightness={_settings.NightModeBrightness}",
+                $"ScreenSaverMinutes={_settings.ScreenSaverMinutes}",
+                $"WeatherEnabled={(_settings.WeatherEnabled ? 1 : 0)}",
+                $"WeatherRefreshSeconds={_settings.WeatherRefreshSeconds}"
+            };
+            TextBox editor = new TextBox
+            {
+                Text = string.Join(Environment.NewLine, lines),
+                AcceptsReturn = true,
+                VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+                FontFamily = new FontFamily("Consolas"),
+                FontSize = 18,
+                Margin = new Thickness(6)
+            };
+
+            UniformGrid buttonGrid = new UniformGrid { Rows = 1, Columns = 2 };
+            buttonGrid.Children.Add(CreateDialogButton("Apply", (Brush)new BrushConverter().ConvertFrom("#202a35")!, () =>
+            {
+                bool valid = true;
+                try
+                {
+                    ParseAndApplySettings(editor.Text);
+                }
+                catch (Exception ex)
+                {
+                    valid = false;
+                    WpfMessageBox.Show(ex.Message, "Advanced Settings", MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
+                _settings.Save();
+                ApplyTimerIntervals();
+                ApplyPanelVisibility();
+                ApplyNightModeForCurrentTime();
+                ShowToast("Advanced settings applied");
+                // A dialog with errors stays open so the lines can be corrected.
+                if (valid)
+                    dialog.Close();
+            }));
+            buttonGrid.Children.Add(CreateDialogButton("Cancel", (Brush)new BrushConverter().ConvertFrom("#1b2530")!, dialog.Close));
+
+            DockPanel body = new DockPanel();
+            DockPanel.SetDock(buttonGrid, Dock.Bottom);
+            body.Children.Add(buttonGrid);
+            body.Children.Add(editor);
+            dialog.Content = CreateDialogLayout("Key=value settings", body);
+            dialog.ShowDialog();
         }
 
         /// <summary>

@@ -19,6 +19,9 @@ public partial class MainWindow : Window, IDisposable
     /// </summary>
     private static readonly HttpClient WeatherHttpClient = new() { Timeout = TimeSpan.FromSeconds(20) };
 
+    // Update feeds and installer downloads; an installer can take minutes on a car's connection
+    private static readonly HttpClient UpdateHttpClient = new() { Timeout = TimeSpan.FromMinutes(10) };
+
     // Common installation paths for Plex application
     private static readonly string[] PlexPaths = new[]
     {

@@ -5,7 +5,7 @@ namespace CarHud.Tests;
 [Collection("Files")]
 public class AppLogTests : IDisposable
 {
-    private static readonly string LogFolder = Path.Combine(AppContext.BaseDirectory, "logs");
+    private static readonly string LogFolder = AppLog.ActiveLogDirectory;
 
     public AppLogTests()
     {
