@@ -113,6 +113,7 @@ public partial class App : Application
         if (_restartAttempted)
         {
             AppLog.Warn("Restart already attempted. Skipping additional restart.");
+            Shutdown();
             return;
         }
 

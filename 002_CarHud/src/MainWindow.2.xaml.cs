@@ -408,6 +408,8 @@ namespace CarHud
             Window dim = new Window
             {
                 WindowStyle = WindowStyle.None,
+                // Without it WPF draws the window opaque and the Opacity below is ignored.
+                AllowsTransparency = true,
                 WindowState = WindowState.Maximized,
                 Background = Brushes.Black,
                 Opacity = 0.85,
