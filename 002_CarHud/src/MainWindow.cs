@@ -713,6 +713,7 @@ public partial class MainWindow : Window, IDisposable
         _loadingSettings = false;
         SettingsPane.Visibility = Visibility.Visible;
         LauncherPane.Visibility = Visibility.Collapsed;
+        BrowserPane.Visibility = Visibility.Collapsed;
     }
 
     /// <summary>
@@ -738,7 +739,7 @@ public partial class MainWindow : Window, IDisposable
         _settings.Save();
         ApplyPanelVisibility();
         SettingsPane.Visibility = Visibility.Collapsed;
-        LauncherPane.Visibility = Visibility.Visible;
+        ApplyLayoutState();
         ShowToast("Settings saved");
     }
 
