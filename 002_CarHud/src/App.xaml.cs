@@ -106,14 +106,15 @@ public partial class App : Application
 
     /// <summary>
     /// Restarts at most once per process chain, then always shuts down this process, even when the
-    /// restart is skipped or fails.
+    /// restart is skipped or fails. Shutdown goes through the dispatcher, since the app-domain and
+    /// task handlers run off the UI thread.
     /// </summary>
     private void TryRestartAfterCrash()
     {
         if (_restartAttempted)
         {
             AppLog.Warn("Restart already attempted. Skipping additional restart.");
-            Shutdown();
+            Dispatcher.Invoke(() => Shutdown());
             return;
         }
 
@@ -136,7 +137,7 @@ public partial class App : Application
         finally
         {
             AppLog.Warn("Shutting down process after crash handling.");
-            Shutdown();
+            Dispatcher.Invoke(() => Shutdown());
         }
     }
 

@@ -63,9 +63,9 @@ internal static class AppLog
     }
 
     /// <summary>
-    /// Uses the daily file until it reaches the size cap, then a per-second chunk name such as
-    /// carhud-20240101-134500.log. Later writes in the same second share that chunk, and once
-    /// today's file is full every write checks it first.
+    /// Uses the daily file until it reaches the size cap, then today's newest chunk until it too
+    /// is full, then a new per-second chunk name such as carhud-20240101-134500.log. Once today's
+    /// file is full every write checks it first.
     /// </summary>
     private static string GetCurrentLogFilePath()
     {
@@ -84,6 +84,10 @@ internal static class AppLog
         catch
         {
         }
+
+        var newestChunk = Directory.GetFiles(LogDirectory, $"carhud-{DateTime.Now:yyyyMMdd}-*.log").Max(StringComparer.Ordinal);
+        if (newestChunk != null && new FileInfo(newestChunk).Length < MaxLogFileBytes)
+            return newestChunk;
 
         var chunkFileName = $"carhud-{DateTime.Now:yyyyMMdd-HHmmss}.log";
         return Path.Combine(LogDirectory, chunkFileName);

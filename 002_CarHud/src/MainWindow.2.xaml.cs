@@ -587,35 +587,35 @@ namespace CarHud
             return button;
         }
 
-        void NetflixButton_Click(object sender, RoutedEventArgs e) =>
-            OpenWebAppAsync("Netflix", "https://www.netflix.com/");
+        async void NetflixButton_Click(object sender, RoutedEventArgs e) =>
+            await OpenWebAppAsync("Netflix", "https://www.netflix.com/");
 
-        void HuluButton_Click(object sender, RoutedEventArgs e) =>
-            OpenWebAppAsync("Hulu", "https://www.hulu.com/");
+        async void HuluButton_Click(object sender, RoutedEventArgs e) =>
+            await OpenWebAppAsync("Hulu", "https://www.hulu.com/");
 
-        void PrimeVideoButton_Click(object sender, RoutedEventArgs e) =>
-            OpenWebAppAsync("Prime Video", "https://www.primevideo.com/");
+        async void PrimeVideoButton_Click(object sender, RoutedEventArgs e) =>
+            await OpenWebAppAsync("Prime Video", "https://www.primevideo.com/");
 
-        void DisneyPlusButton_Click(object sender, RoutedEventArgs e) =>
-            OpenWebAppAsync("Disney+", "https://www.disneyplus.com/");
+        async void DisneyPlusButton_Click(object sender, RoutedEventArgs e) =>
+            await OpenWebAppAsync("Disney+", "https://www.disneyplus.com/");
 
-        void HBOMaxButton_Click(object sender, RoutedEventArgs e) =>
-            OpenWebAppAsync("HBO Max", "https://www.max.com/");
+        async void HBOMaxButton_Click(object sender, RoutedEventArgs e) =>
+            await OpenWebAppAsync("HBO Max", "https://www.max.com/");
 
-        void SpotifyButton_Click(object sender, RoutedEventArgs e) =>
-            OpenWebAppAsync("Spotify", "https://open.spotify.com/");
+        async void SpotifyButton_Click(object sender, RoutedEventArgs e) =>
+            await OpenWebAppAsync("Spotify", "https://open.spotify.com/");
 
-        void TidalButton_Click(object sender, RoutedEventArgs e) =>
-            OpenWebAppAsync("TIDAL", "https://listen.tidal.com/");
+        async void TidalButton_Click(object sender, RoutedEventArgs e) =>
+            await OpenWebAppAsync("TIDAL", "https://listen.tidal.com/");
 
-        void AppleTvButton_Click(object sender, RoutedEventArgs e) =>
-            OpenWebAppAsync("Apple TV+", "https://tv.apple.com/");
+        async void AppleTvButton_Click(object sender, RoutedEventArgs e) =>
+            await OpenWebAppAsync("Apple TV+", "https://tv.apple.com/");
 
-        void ParamountPlusButton_Click(object sender, RoutedEventArgs e) =>
-            OpenWebAppAsync("Paramount+", "https://www.paramountplus.com/");
+        async void ParamountPlusButton_Click(object sender, RoutedEventArgs e) =>
+            await OpenWebAppAsync("Paramount+", "https://www.paramountplus.com/");
 
-        void TwitchButton_Click(object sender, RoutedEventArgs e) =>
-            OpenWebAppAsync("Twitch", "https://www.twitch.tv/");
+        async void TwitchButton_Click(object sender, RoutedEventArgs e) =>
+            await OpenWebAppAsync("Twitch", "https://www.twitch.tv/");
 
         void AdminButton_Click(object sender, RoutedEventArgs e)
         {
@@ -1230,16 +1230,18 @@ namespace CarHud
             // controls.
             if (e.Key == Key.Escape && _browserFull)
             {
-                await ExitBrowserFullscreenAsync();
+                // Handled is set before the await, while the key is still being routed.
                 e.Handled = true;
+                await ExitBrowserFullscreenAsync();
             }
         }
 
         async void TopHotspot_TouchDown(object sender, TouchEventArgs e)
         {
             RegisterUserActivity();
-            await ExitBrowserFullscreenAsync();
+            // Handled before the await, so the touch is not also promoted to a mouse press.
             e.Handled = true;
+            await ExitBrowserFullscreenAsync();
         }
 
         /// <summary>

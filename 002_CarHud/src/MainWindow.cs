@@ -504,9 +504,9 @@ public partial class MainWindow : Window, IDisposable
         ShowToast("Returned to home");
     }
 
-    private void PlexButton_Click(object sender, RoutedEventArgs e)
+    private async void PlexButton_Click(object sender, RoutedEventArgs e)
     {
-        OpenWebAppAsync("Plex", "https://app.plex.tv/desktop/");
+        await OpenWebAppAsync("Plex", "https://app.plex.tv/desktop/");
     }
 
     private async void YouTubeButton_Click(object sender, RoutedEventArgs e)

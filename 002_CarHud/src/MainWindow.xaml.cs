@@ -502,7 +502,7 @@ namespace CarHud
                 return false;
             }
 
-            string[] hosts = { "www.youtube.com", "www.google.com", "1.1.1.1" };
+            string[] hosts = { "www.youtube.com", "www.google.com", "one.one.one.one" };
             foreach (string host in hosts)
             {
                 try

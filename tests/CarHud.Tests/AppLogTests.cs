@@ -34,6 +34,20 @@ public class AppLogTests : IDisposable
     }
 
     [Fact]
+    public void FullDailyFileGoesOnInTheNewestChunk()
+    {
+        var day = $"carhud-{DateTime.Now:yyyyMMdd}";
+        File.WriteAllText(Path.Combine(LogFolder, day + ".log"), new string('x', 512 * 1024));
+        var chunk = Path.Combine(LogFolder, day + "-000000.log");
+        File.WriteAllText(chunk, "earlier" + Environment.NewLine);
+
+        AppLog.Info("later");
+
+        Assert.Contains("[INFO] later", File.ReadAllText(chunk));
+        Assert.Equal(2, Directory.GetFiles(LogFolder).Length);
+    }
+
+    [Fact]
     public void OnlyTheTenNewestFilesStay()
     {
         var files = Enumerable.Range(1, 12)
