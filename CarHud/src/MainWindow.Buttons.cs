@@ -423,7 +423,7 @@ namespace CarHud
         {
             // Full mode is only allowed while a web app is shown and WebView2 has initialised;
             // otherwise there is nothing to enlarge.
-            if (!_youtubeMode || BrowserPane.Visibility != Visibility.Visible || Browser.CoreWebView2 is null)
+            if (!_webAppMode || BrowserPane.Visibility != Visibility.Visible || Browser.CoreWebView2 is null)
             {
                 ShowToast("No web app is open");
                 return;
@@ -1084,7 +1084,7 @@ namespace CarHud
             }));
             buttonGrid.Children.Add(CreateDialogButton("Add Current", buttonBrush, () =>
             {
-                if (!_youtubeMode || Browser.CoreWebView2 == null)
+                if (!_webAppMode || Browser.CoreWebView2 == null)
                 {
                     ShowToast("Open an app first");
                     return;

@@ -47,7 +47,7 @@ public partial class MainWindow : Window, IDisposable
     private readonly bool _integratedOnlyGraphicsSystem;
 
     // Mode flags
-    private bool _youtubeMode;
+    private bool _webAppMode;
     private bool _browserFull;
     private bool _screenSaverActive;
     private bool _loadingSettings;

@@ -427,7 +427,7 @@ public partial class MainWindow : Window, IDisposable
             TopBar.Visibility = Visibility.Visible;
             BottomDock.Visibility = Visibility.Visible;
 
-            if (_youtubeMode)
+            if (_webAppMode)
             {
                 BrowserPane.Visibility = Visibility.Visible;
                 LauncherPane.Visibility = Visibility.Collapsed;
@@ -453,7 +453,7 @@ public partial class MainWindow : Window, IDisposable
     /// </summary>
     private void SetWebAppMode(bool enabled)
     {
-        _youtubeMode = enabled;
+        _webAppMode = enabled;
         if (enabled)
         {
             RegisterUserActivity();
@@ -638,7 +638,7 @@ public partial class MainWindow : Window, IDisposable
 
     private void BrowserBackButton_Click(object sender, RoutedEventArgs e)
     {
-        if (!_youtubeMode || Browser.CoreWebView2 == null)
+        if (!_webAppMode || Browser.CoreWebView2 == null)
         {
             ShowToast("Open an app first");
             return;
@@ -656,7 +656,7 @@ public partial class MainWindow : Window, IDisposable
 
     private void BrowserForwardButton_Click(object sender, RoutedEventArgs e)
     {
-        if (!_youtubeMode || Browser.CoreWebView2 == null)
+        if (!_webAppMode || Browser.CoreWebView2 == null)
         {
             ShowToast("Open an app first");
             return;
@@ -674,7 +674,7 @@ public partial class MainWindow : Window, IDisposable
 
     private void BrowserRefreshButton_Click(object sender, RoutedEventArgs e)
     {
-        if (!_youtubeMode || Browser.CoreWebView2 == null)
+        if (!_webAppMode || Browser.CoreWebView2 == null)
         {
             ShowToast("Open an app first");
             return;

@@ -367,10 +367,10 @@ namespace CarHud
                 return;
             }
 
-            // Outside YouTube mode there is no browser to watch, so the failure count is reset.
-            // This keeps stale failures from tripping the recovery panel the next time YouTube
+            // Outside web-app mode there is no browser to watch, so the failure count is reset.
+            // This keeps stale failures from tripping the recovery panel the next time web-app
             // mode is entered.
-            if (!_youtubeMode)
+            if (!_webAppMode)
             {
                 _watchdogFailureCount = 0;
                 return;
@@ -575,10 +575,10 @@ namespace CarHud
                 return;
             }
 
-            // The screen saver never starts while the YouTube browser pane is visible, so video
+            // The screen saver never starts while the web-app browser pane is visible, so video
             // playback is not covered. ShowScreenSaver repeats this check for callers that skip
             // this method.
-            if (_youtubeMode && this.BrowserPane.Visibility == Visibility.Visible)
+            if (_webAppMode && this.BrowserPane.Visibility == Visibility.Visible)
             {
                 return;
             }
@@ -597,7 +597,7 @@ namespace CarHud
                 return;
             }
 
-            if (_youtubeMode && this.BrowserPane.Visibility == Visibility.Visible)
+            if (_webAppMode && this.BrowserPane.Visibility == Visibility.Visible)
             {
                 return;
             }
@@ -617,8 +617,8 @@ namespace CarHud
 
         private void ApplyNightModeForCurrentTime()
         {
-            // Safety override: never dim YouTube playback with night-mode overlay.
-            if (_settings.DisableNightOverlayDuringMedia && _youtubeMode)
+            // Safety override: never dim web-app playback with night-mode overlay.
+            if (_settings.DisableNightOverlayDuringMedia && _webAppMode)
             {
                 this.NightModeOverlay.Visibility = Visibility.Collapsed;
                 this.NightModeOverlay.Opacity = 0;
