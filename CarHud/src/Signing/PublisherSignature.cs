@@ -106,8 +106,8 @@ public static class PublisherSignature
             else if (i >= subject.Length || (subject[i] == ',' && !quoted))
             {
                 // Whitespace after separators is trimmed, so "CN=x, O=y" yields "O=y".
-                var component_ = subject[start..i].Trim();
-                if (string.Equals(component_, component, StringComparison.OrdinalIgnoreCase))
+                var candidate = subject[start..i].Trim();
+                if (string.Equals(candidate, component, StringComparison.OrdinalIgnoreCase))
                     return true;
                 start = i + 1;
             }
@@ -134,11 +134,11 @@ public static class PublisherSignature
                 | X509VerificationFlags.IgnoreNotTimeValid;
             try
             {
-                var msSigRoot = new X509Certificate2Collection();
+                var embeddedCertificates = new X509Certificate2Collection();
                 // Intermediates embedded in the signature let the chain be built without fetching
                 // them.
-                msSigRoot.Import(path);
-                chain.ChainPolicy.ExtraStore.AddRange(msSigRoot);
+                embeddedCertificates.Import(path);
+                chain.ChainPolicy.ExtraStore.AddRange(embeddedCertificates);
             }
             catch (Exception) { /* embedded certificates could not be imported */ }
             // Adding the root to the extra store lets the chain end at it even when it is absent
