@@ -138,7 +138,7 @@ namespace CarHud
                 appButtons.Add(CreateVideoAppButton("No apps enabled",
                     new SolidColorBrush(System.Windows.Media.Color.FromRgb(18, 27, 38)),
                     new SolidColorBrush(System.Windows.Media.Color.FromRgb(158, 177, 196)),
-                    (s, _) => { SettingsMenuButton_Click(s, _); }));
+                    SettingsMenuButton_Click));
             }
 
             // Column count grows with the tile count so tiles stay large. 1-2 tiles use 1 column,

@@ -371,7 +371,7 @@ public partial class MainWindow : Window, IDisposable
             // before touching controls.
             Task.Delay(300).ContinueWith(_ =>
             {
-                Dispatcher.Invoke(new Action(ProcessToastQueue));
+                Dispatcher.Invoke(ProcessToastQueue);
             });
         }
     }

@@ -793,7 +793,7 @@ namespace CarHud
                             string? region = regionEl.GetString();
                             // "region" is the short code, such as "TX", so the label reads
                             // "Austin, TX"; a code longer than 2 characters is left out.
-                            if (!string.IsNullOrWhiteSpace(region) && region!.Length <= 2)
+                            if (!string.IsNullOrWhiteSpace(region) && region.Length <= 2)
                             {
                                 locationName += $", {region}";
                             }
